@@ -279,7 +279,7 @@ namespace Vendetta
         {
             VendettaState state = Plugin.Director.Current;
             Component found = Plugin.Bridge.IsHost
-                ? (state != null ? state.Monster.C : null)
+                ? (state != null && state.Monster is MonsterHandle m ? m.C : null)
                 : Plugin.Bridge.FindByNetId(_view.MonsterNetId);
             // Unity's bool check on a Component also treats a destroyed object as missing, not
             // only null.

@@ -164,3 +164,11 @@ namespace Vendetta
         public VendettaSettings Clone() => (VendettaSettings)MemberwiseClone();
     }
 }
+
+namespace Vendetta
+{
+    public enum Preset { Casual, Standard, Brutal, Custom }
+    public enum BloodTargetMode { TopDamage, Rotating, Random }
+    public enum MineBehavior { WaitAtEntrance, Off }
+    public enum LossMode { ReviveOrLose, InstantLoss }
+}

@@ -37,6 +37,10 @@ namespace Vendetta
         public bool HasWaitPoint;
         public Vec3 WaitPoint;
         public float MineWaitTimer;
+        public float FightBackRemaining;
+        public bool FightsAtMine => ArrivedAtMine;
+        public bool Empowered;
+        public bool PassedOn;
 
         public float RetargetTimer;
         public bool DownedItsTarget;

@@ -52,6 +52,8 @@ namespace Vendetta.Game
         /// </summary>
         public static int WaveNumber { get; private set; }
 
+        public static bool Verbose;
+
         /// <summary>
         /// Dependencies are stored before patching, since a patched method may fire as soon as its
         /// patch attaches. One status per hook comes back, attached or not, in this order.

@@ -35,6 +35,7 @@ namespace Vendetta.Game
         public static string MonsterHealth = "NetworkcurrentHealth";
         public static string MonsterMaxHealth = "currentMaxHealth";
         public static string MonsterIsDead = "isDead";
+        public static string MonsterIsBoss = "isBoss";
 
         // ------------------------------------------------------------
         //  The monster's own brain.

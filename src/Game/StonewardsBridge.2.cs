@@ -939,6 +939,17 @@ namespace Vendetta.Game
             return found;
         }
 
+        /// <summary>Below MineBelowY is the mine, past the wall's outer edge is outside, and inside
+        /// it the walkway above WallAboveY is the wall and the rest the courtyard.</summary>
+        public static Zone ZoneOf(Vec3 p)
+        {
+            if (p.Y < GameNames.MineBelowY) return Zone.Mine;
+            WallLayout w = GetWall();
+            if (w == null) return p.Y > GameNames.WallAboveY ? Zone.Wall : Zone.Outside;
+            if (p.X > w.OuterX) return Zone.Outside;
+            return p.Y > GameNames.WallAboveY && p.X >= w.WalkX ? Zone.Wall : Zone.Courtyard;
+        }
+
         /// <summary>Up on the wall or in the courtyard rather than on the ground below.</summary>
         private static bool IsUp(Zone z)
         {

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Vendetta.Config;
-using Vendetta.Core.Intel;
 
 namespace Vendetta.Game
 {
@@ -38,7 +36,7 @@ namespace Vendetta.Game
                 // treated as still standing.
                 if (!C) return true;
                 if (Reflect.Has(C, GameNames.PlayerIsDowned))
-                    return Reflect.GetBool(C, GameNames.PlayerIsDowned);
+                    return Reflect.GetBool(C, GameNames.PlayerIsDowned, false);
                 // Without a downed flag, health decides; a missing health field reads as 1, so the
                 // player counts as up.
                 return Reflect.GetFloat(C, GameNames.PlayerHealth, 1f) <= 0f;
@@ -93,7 +91,7 @@ namespace Vendetta.Game
 
         public float Health
         {
-            get { return Reflect.GetFloat(C, GameNames.MonsterHealth); }
+            get { return Reflect.GetFloat(C, GameNames.MonsterHealth, 0f); }
         }
 
         public MonsterHandle(Component c)
@@ -126,7 +124,7 @@ namespace Vendetta.Game
             {
                 if (!C) return false;
                 if (Reflect.Has(C, GameNames.MonsterIsDead))
-                    return !Reflect.GetBool(C, GameNames.MonsterIsDead);
+                    return !Reflect.GetBool(C, GameNames.MonsterIsDead, false);
                 // Without a dead flag, health decides; a missing health field reads as 1, so the
                 // monster counts as alive.
                 return Reflect.GetFloat(C, GameNames.MonsterHealth, 1f) > 0f;
@@ -136,6 +134,11 @@ namespace Vendetta.Game
         public float MaxHealth
         {
             get { return Reflect.GetFloat(C, GameNames.MonsterMaxHealth, 100f); }
+        }
+
+        public bool IsBoss
+        {
+            get { return Reflect.GetBool(C, GameNames.MonsterIsBoss, false); }
         }
 
         public Vec3 Position
