@@ -163,10 +163,7 @@ namespace Vendetta
 
         public VendettaSettings Clone() => (VendettaSettings)MemberwiseClone();
     }
-}
 
-namespace Vendetta
-{
     public enum Preset { Casual, Standard, Brutal, Custom }
     public enum BloodTargetMode { TopDamage, Rotating, Random }
     public enum MineBehavior { WaitAtEntrance, Off }

@@ -147,10 +147,7 @@ namespace Vendetta
 
         public void ResetForNewRun() => _history.Clear();
     }
-}
 
-namespace Vendetta
-{
     /// <summary>One wave's choice: who is hunted, and whether it is a greed wave.</summary>
     public struct VendettaPick
     {

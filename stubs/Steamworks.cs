@@ -23,7 +23,6 @@ namespace Steamworks
     {
         public ulong m_ulSteamIDLobby;
         public ulong m_ulSteamIDUser;
-        public byte m_eChatEntryType;
         public uint m_iChatID;
     }
 
@@ -76,7 +75,7 @@ namespace Steamworks
             SteamAPI.Pending.Enqueue(new LobbyChatMsg_t
             {
                 m_ulSteamIDLobby = lobby.m_SteamID, m_ulSteamIDUser = SteamUser.Current.m_SteamID,
-                m_eChatEntryType = (byte)EChatEntryType.k_EChatEntryTypeChatMsg, m_iChatID = (uint)(log.Count - 1)
+                m_iChatID = (uint)(log.Count - 1)
             });
             return true;
         }

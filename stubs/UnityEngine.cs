@@ -53,7 +53,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T GetComponent<T>() where T : Component => (T)gameObject.GetComponent(typeof(T));
         public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
     }
 
@@ -98,7 +97,6 @@ namespace UnityEngine
         }
 
         public Component GetComponent(Type type) => Components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
-        public T GetComponent<T>() where T : Component => (T)GetComponent(typeof(T));
 
         public Component GetComponentInParent(Type type)
         {

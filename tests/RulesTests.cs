@@ -1,4 +1,3 @@
-using System;
 using Vendetta;
 using Xunit;
 
