@@ -248,12 +248,13 @@ namespace Vendetta.Game
             });
         }
 
-        private static void MonsterTakeDamage_Pre(object __instance, object[] __args, out object __state)
+        private static void MonsterTakeDamage_Pre(object __instance, ref object __0, object[] __args, out object __state)
         {
             var hit = new Hit { Outer = _monsterHit };
             __state = hit;
             _monsterHit = hit;
 
+            object damageArg = __0;
             Safe("MonsterTakeDamage", () =>
             {
                 hit.Monster = _bridge.ResolveMonster(__instance);
@@ -266,7 +267,13 @@ namespace Vendetta.Game
                 hit.HealthBefore = hit.Monster.Health;
                 // Taken before the hit, so the postfix can see an alive-to-dead change.
                 hit.WasAlive = hit.Monster.IsAlive;
+
+                float damage;
+                if (!ReadDamage(damageArg, out damage)) return;
+                float final = _director.ModifyDamageToMonster(hit.Monster, hit.Player, damage);
+                if (Math.Abs(final - damage) > 0.001f) damageArg = WithDamage(damageArg, final);
             });
+            __0 = damageArg;
         }
 
         private static void MonsterTakeDamage_Post(object __state)
@@ -327,7 +334,7 @@ namespace Vendetta.Game
         private static bool Knockback_Pre(object __instance)
         {
             // No pushing a monster around mid-leap.
-            return !_bridge.IsInAir(__instance);
+            return !_bridge.IsInAir(_bridge.ResolveMonster(__instance)?.C);
         }
 
         private static bool Execute_Pre(object __instance)
