@@ -213,6 +213,33 @@ public class JobTests
     }
 
     [Fact]
+    public void InstantLossEndsTheRunOnTheTargetsFirstDown()
+    {
+        var ana = Game.Start("Ana")[0];
+        Plugin.Active.Loss = LossMode.InstantLoss;
+        try
+        {
+            Game.Wave();
+            ana.transform.position = new Vector3(30f, 0f, -6f);
+            Assert.True(Game.Run(30f, () => ana.PlayerStats.isDead));
+            Assert.True(NetworkHelper.Instance.gameOver);
+        }
+        finally { Plugin.Active.Loss = LossMode.ReviveOrLose; }
+    }
+
+    [Fact]
+    public void ABlockedHitCountsHalfAStep()
+    {
+        var ana = Game.Start("Ana")[0];
+        VendettaState st = Game.Wave();
+        ana.transform.position = new Vector3(30f, 0f, -6f);
+        ana.PlayerStats.syncIsDefending = true;
+        Assert.True(Game.Run(10f, () => st.Stacks.Hits > 0f));
+        Assert.Equal(0.5f, st.Stacks.Hits);
+        Assert.Equal(100f, ana.PlayerStats.syncCurrentHealth);
+    }
+
+    [Fact]
     public void ASavedNemesisReturnsForItsTarget()
     {
         Game.Start("Old");
