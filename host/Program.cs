@@ -1,6 +1,6 @@
 // Example host: does BepInEx's part for the plug-in (sets the config folder, creates the Plugin
 // component, whose Awake binds the config, loads the roster and attaches the hooks) and then plays
-// a short game through the stand-in game, so every hook fires and every job of the plug-in shows.
+// two short runs through the stand-in game, so every hook fires and every job of the plug-in shows.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -163,7 +163,7 @@ void Gui(Func<string, bool> which)
     foreach (string label in Engine.Gui().Distinct().Where(which)) Console.WriteLine("| " + label.TrimEnd().Replace("\n", "\n| "));
 }
 
-// The host's lobby, the level's players and the lobby's id, as the game sets them up on load.
+// The lobby this process hosts and the level's three players, as the game sets them up on load.
 List<FirstPersonController> LoadLevel()
 {
     SteamLobby.Instance.currentLobbyID = 109775240000000001UL;
