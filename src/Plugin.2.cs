@@ -161,11 +161,12 @@ namespace Vendetta
 
         /// <summary>
         /// Builds a new object and swaps it in whole, so anything that took Local earlier keeps a
-        /// complete set instead of one half-updated.
+        /// complete set instead of one half-updated. It starts from the chosen preset, so the
+        /// values with no entry of their own take that preset's numbers too.
         /// </summary>
         private void Rebuild()
         {
-            var s = new VendettaSettings();
+            var s = VendettaSettings.ForPreset(PresetEntry.Value);
             foreach (var read in _readEntriesInto) read(s);
             Local = s;
         }

@@ -101,5 +101,6 @@ public class RulesTests
         config.PresetEntry.Value = Preset.Brutal;
         Assert.Equal(5f, config.Local.HealDelaySeconds);
         Assert.Equal(15f, config.Local.ReviveWindowSeconds);
+        Assert.Equal(4f, config.Local.HealthMultiplier);
     }
 }
