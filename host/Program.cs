@@ -55,11 +55,13 @@ target.PlayerStats.syncCurrentHealth = target.PlayerStats.syncMaxHealth;
 Step("Hits on the vendetta monster: armor, and less from the others than from its target");
 Console.WriteLine(Hit(monster, others[0], 20f) + "; " + Hit(monster, target, 20f));
 
-Step("Regen, and the leap over the wall: nobody hits it while it looks for a way in");
+Step("Regen, the courtyard safe time and the leap over the wall: nobody hits it while it looks for a way in");
 float before = monster.NetworkcurrentHealth;
-Run(15f, null);
+Run(10f, () => st.Sheltered);
+float sheltered = Time.time;
+Run(30f, () => st.Monster.Zone != Zone.Outside && !Plugin.Bridge.IsLeaping(st.Monster));
 Console.WriteLine("Monster health " + before.ToString("0.0") + " -> " + monster.NetworkcurrentHealth.ToString("0.0")
-    + ", now in the " + st.Monster.Zone);
+    + ", now in the " + st.Monster.Zone + ", " + (Time.time - sheltered).ToString("0.0") + " s after it reached the wall");
 
 Step("Retarget: another player stands closer, the monster keeps to its target");
 target.transform.position = monster.transform.position + new Vector3(-10f, 0f, 0f);

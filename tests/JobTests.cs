@@ -170,6 +170,18 @@ public class JobTests
     }
 
     [Fact]
+    public void TheCourtyardSafeTimeHoldsTheLeapOffUntilItRunsOut()
+    {
+        Game.Start("Ana");
+        VendettaState st = Game.Wave();
+        Assert.True(Game.Run(20f, () => st.Sheltered));
+        Game.Run(14.5f);
+        Assert.True(st.Sheltered);
+        Assert.Equal(0f, st.TelegraphRemaining);
+        Assert.True(Game.Run(2f, () => Plugin.Bridge.IsLeaping(st.Monster)));
+    }
+
+    [Fact]
     public void MineWaitHoldsTheMonsterAtTheEntranceWhereItGrows()
     {
         var ana = Game.Start("Ana")[0];

@@ -428,9 +428,9 @@ public class King : MonoBehaviour
 }
 
 /// <summary>
-/// The level: the wall runs along x = 14..16 with its walk-way on top at y = 8, the courtyard and
-/// the King lie inside it (x below 14), the monsters come from outside (x above 16), and the mine
-/// is below y = -5.
+/// The level: the wall runs along x = 14..16 with its walk-way on top at y = 8 and its footing out
+/// to x = 20, the courtyard and the King lie inside it (x below 14), the monsters come from outside
+/// (x above 20, where the wall's measured outer edge ends), and the mine is below y = -5.
 /// </summary>
 public class LevelManager : MonoBehaviour
 {
@@ -448,7 +448,7 @@ public class LevelManager : MonoBehaviour
         if (Instance == this) Instance = null;
     }
 
-    public static int Region(Vector3 p) => p.y < -5f ? Mine : p.x > 16f ? Outside : Inside;
+    public static int Region(Vector3 p) => p.y < -5f ? Mine : p.x > 20f ? Outside : Inside;
 
     public void KillAllPlayers()
     {
