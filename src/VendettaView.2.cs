@@ -52,7 +52,7 @@ namespace Vendetta
             // A fractional cap rounds up, so 5.5 gives 6 bars. Hits is clipped so it never exceeds
             // the bar count.
             v.MaxHits = Math.Max(1, (int)Math.Ceiling(s.MaxHits));
-            v.Hits = Math.Min(v.MaxHits, c.Stacks.Hits);
+            v.Hits = Math.Min(v.MaxHits, (int)c.Stacks.Hits);
             // A leap telegraph outranks the mine status.
             v.Status = c.TelegraphRemaining > 0 ? "LEAPING!"
                      : c.WaitingAtMine ? (c.ArrivedAtMine ? "WAITING AT THE MINES" : "HEADING TO THE MINES")
