@@ -611,7 +611,7 @@ namespace Vendetta
             // vendetta.
             _waveMonsters.RemoveAll(m => !m.IsAlive);
             var monster = _waveMonsters
-                .Where(m => !(m.Zone == Zone.Mine))
+                .Where(m => m.Zone != Zone.Mine)
                 .OrderBy(m => m.IsBoss ? 1 : 0).ThenByDescending(m => m.MaxHealth).ThenBy(m => Vec3.Distance(m.Position, next.Position))
                 .FirstOrDefault();
 
@@ -687,7 +687,7 @@ namespace Vendetta
                 + " -> " + st.Monster.MaxHealth.ToString("0") + " (x" + hp.ToString("0.##") + "), size x" + size.ToString("0.##"));
         }
 
-        // ================= Revive (Step 5) =================
+        // ================= Revive =================
 
         /// <summary>
         /// The vendetta's target going down starts the revive clock, or loses the run at once
@@ -1056,8 +1056,8 @@ namespace Vendetta
         }
 
         /// <summary>
-        /// The Step 2 follow behavior. Once the target digs, the monster waits at the entrance. The wait accumulates stacks.
-        /// Nemesis State::TunnelStalker follows and grows at twice the speed. Step 5.
+        /// The follow behavior. Once the target digs, the monster waits at the entrance. The wait accumulates stacks.
+        /// A TunnelStalker nemesis follows and grows at twice the speed.
         /// </summary>
         private void TickMines(VendettaState st, VendettaSettings s, float dt)
         {
@@ -1122,7 +1122,7 @@ namespace Vendetta
                 }
 
                 // Safety: a wall the game's map cannot reach must not hold the monster forever.
-                st.MineTravelTime += dt * foll​ow;
+                st.MineTravelTime += dt * follow;
                 // Travel time grows at the follow rate, so a TunnelStalker counts as stuck after
                 // 30 real seconds instead of 60.
                 bool stuck = st.MineTravelTime > MineTravelSeconds;
@@ -1148,7 +1148,7 @@ namespace Vendetta
             // A zero or negative rate means the monster does not grow while waiting.
             if (s.MineWaitSecondsPerHit <= 0f) return; // fixed size. No growth.
 
-            // Nemesis State::TunnelStalker gains stacks while waiting at twice the speed. Step 5.
+            // A TunnelStalker nemesis gains stacks while waiting at twice the speed.
             st.MineWaitTimer += dt * follow;
             // The loop handles long frames. With 5 seconds per hit, a 12 second jump in time adds
             // two hits and leaves 2 seconds over.
@@ -1180,7 +1180,7 @@ namespace Vendetta
             // Read before any field is cleared, so only a real wait at a wait point triggers the
             // retarget and the release.
             bool wasWaiting = st.WaitingAtMine && st.HasWaitPoint;
-            st.MineChaseTimer = -1f; // chase circuit back to idle
+            st.MineChaseTimer = -1f; // chase timer back to idle
             st.WaitingAtMine = false;
             st.ArrivedAtMine = false;
             st.FightBackRemaining = 0f;
