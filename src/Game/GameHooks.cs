@@ -341,11 +341,10 @@ namespace Vendetta.Game
         {
             // While our monster is held at the wall or at the mine, its think is replaced by
             // a hold at that spot. False: the vanilla think doesn't run.
-            VendettaState state;
-            // Checked before any vendetta state: when LeapRules is true, the game's think is
+            // Checked before any vendetta state: when LeapHolds is true, the game's think is
             // skipped for any monster.
-            if (_bridge.LeapRules(__instance)) return false;
-            state = _director.Current;
+            if (_bridge.LeapHolds(__instance)) return false;
+            VendettaState state = _director.Current;
             // The game's think runs unless the monster is held at the wall, or is waiting at the
             // mine with a wait point.
             if (state == null || (!state.AtWallOnly

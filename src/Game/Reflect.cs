@@ -96,7 +96,7 @@ namespace Vendetta.Game
             {
                 // At each level a field wins over a property of the same name.
                 m = (MemberInfo)t.GetField(name, All | BindingFlags.DeclaredOnly)
-                    ?? (MemberInfo)t.GetProperty(name, All | BindingFlags.DeclaredOnly);
+                    ?? t.GetProperty(name, All | BindingFlags.DeclaredOnly);
             }
             Cache[key] = m;
             return m;

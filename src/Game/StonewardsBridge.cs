@@ -695,7 +695,7 @@ namespace Vendetta.Game
             WallLayout w = GetWall();
             // Every x below OuterX + 8 counts, so anything on the inner side of that line is at
             // the wall, not only a band around it. With no wall found, nothing is.
-            return w != null && p.x < w.OuterX + 8;
+            return w != null && p.x < w.OuterX + NearWall;
         }
 
         /// <summary>Whether its navmesh agent is switched off, as while it's knocked back.</summary>
@@ -846,7 +846,7 @@ namespace Vendetta.Game
             return _leap != null && _leap.InAir && (object)_leap.C == controller;
         }
 
-        public bool LeapRules(object behaviour)
+        public bool LeapHolds(object behaviour)
         {
             // True means the leap has this behaviour for the tick. That is always the case while
             // moving; otherwise only when the behaviour isn't busy, and then the monster is
@@ -895,10 +895,10 @@ namespace Vendetta.Game
 
             // Rings of 4 to 16 m are tried outward, and 2 m comes last as a fallback close to the
             // target. Each ring probes 16 points 22.5° apart.
-            float[] runs = { 4f, 5.5f, 7.5f, 11f, 16f, 2f };
-            foreach (float radius in runs)
+            float[] radii = { 4f, 5.5f, 7.5f, 11f, 16f, 2f };
+            foreach (float radius in radii)
             {
-                bool spot = false;
+                bool ringHasPath = false;
                 float nearest = 0;
                 for (int i = 0; i < 16; i++)
                 {
@@ -915,23 +915,23 @@ namespace Vendetta.Game
                     float away = new Vector3(s.x - target.x, 0, s.z - target.z).magnitude;
                     // The 2 m ring is the only one under 3 and needs just 1 m clearance; the 3 m
                     // rule would reject nearly all its points.
-                    if (away < (radius < 3 ? 1f : 3f)) continue;
+                    if (away < (radius < LandingRoom ? 1f : LandingRoom)) continue;
                     bool path = HasPath(s, target);
                     // The first usable point is kept even without a path. After that, only points
                     // with a path to the target can replace it.
                     if (found && !path) continue;
 
-                    float away2 = (s - from).magnitude;
+                    float toMonster = (s - from).magnitude;
                     // Within a ring, the point with a path that is nearest the monster wins. The
                     // search stops at the first ring that has one.
-                    if (spot && away2 >= nearest) continue;
+                    if (ringHasPath && toMonster >= nearest) continue;
 
                     found = true;
-                    spot = path;
-                    nearest = away2;
+                    ringHasPath = path;
+                    nearest = toMonster;
                     point = ToVec(s);
                 }
-                if (spot) return true;
+                if (ringHasPath) return true;
             }
 
             if (!found) _log.LogInfo("Leap failed: no walkable spot near " + Show(ToVec(target)) + " (" + ZoneOf(ToVec(target)) + ")");
@@ -1087,7 +1087,7 @@ namespace Vendetta.Game
         {
             UnityEngine.Object[] all = UnityEngine.Object.FindObjectsByType(type, FindObjectsSortMode.None);
             // With several objects, whichever comes first, in no set order.
-            return all.Length > 0 ? (object)all[0] : null;
+            return all.Length > 0 ? all[0] : null;
         }
 
         /// <summary>
