@@ -139,9 +139,7 @@ namespace Vendetta
             // Messages from another lobby, or arriving after leaving, are ignored.
             if (lobby == 0 || m.m_ulSteamIDLobby != lobby) return;
 
-            var who = new CSteamID();
-            var type = EChatEntryType.k_EChatEntryTypeInvalid;
-            var n = SteamMatchmaking.GetLobbyChatEntry(new CSteamID(lobby), (int)m.m_iChatID, out who, _buffer, _buffer.Length, out type);
+            var n = SteamMatchmaking.GetLobbyChatEntry(new CSteamID(lobby), (int)m.m_iChatID, out CSteamID who, _buffer, _buffer.Length, out EChatEntryType type);
             // n is the byte count written into the buffer; only ordinary chat entries are read.
             if (n <= 0 || type != EChatEntryType.k_EChatEntryTypeChatMsg) return;
 

@@ -48,7 +48,6 @@ namespace Vendetta
         public float IntervalPerStep = 0.75f;
 
         // A hit on the shield counts for half a hit.
-        
         public float BlockedHitValue = 0.5f;
 
         /// <summary>
@@ -70,7 +69,6 @@ namespace Vendetta
         public bool WallJumpEnabled = true;
         public float WallJumpTelegraphSeconds = 1f;
 
-        
         public float CourtyardSafeSeconds = 15f;
         public float CourtyardSafeLossPerWave = 1f;
         public float CourtyardSafeMinSeconds = 5f;
@@ -131,7 +129,7 @@ namespace Vendetta
                     s.HealDelaySeconds = 12f; s.HealPercentPerSecond = 3f;
                     s.WallJumpTelegraphSeconds = 1.5f;
                     s.CourtyardSafeSeconds = 25f; s.CourtyardSafeMinSeconds = 10f;
-                        s.ReviveWindowSeconds = 35f;
+                    s.ReviveWindowSeconds = 35f;
                     s.NemesisStackCarryOverPercent = 25f;
                     s.MineFollowDelaySeconds = 6f; s.NemesisEarliestWave = 4; s.MineWaitSecondsPerHit = 15f;
                     s.TargetKillBonusOre = 12; s.GroupKillBonusOre = 6;
@@ -149,7 +147,7 @@ namespace Vendetta
                     s.HealDelaySeconds = 5f; s.HealPercentPerSecond = 8f;
                     s.WallJumpTelegraphSeconds = 0.7f;
                     s.CourtyardSafeSeconds = 8f; s.CourtyardSafeMinSeconds = 3f;
-                        s.ReviveWindowSeconds = 15f;
+                    s.ReviveWindowSeconds = 15f;
                     s.NemesisStackCarryOverPercent = 75f; s.MaxActiveNemeses = 5;
                     s.MineFollowDelaySeconds = 2f; s.NemesisEarliestWave = 2; s.MineWaitSecondsPerHit = 6f;
                     s.TargetKillBonusOre = 6; s.GroupKillBonusOre = 2;
